@@ -1,0 +1,62 @@
+using jp.norvazo.tercerog.mdk;
+using log4net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+namespace jp.norvazo.tercerog.mdk
+{
+	public class ContentHandler
+	{
+		public object SetResponseProperties(string resultJson, object response)
+		{
+			Type type = response.GetType();
+
+
+			object obj = JsonConvert.DeserializeObject(resultJson);
+
+			// If the reply has a "result" member, its properties are moved up to the top level;
+			// keys already at the top level keep their top-level value.
+			if (obj.GetType() == typeof(JObject))
+			{
+				JObject json = (JObject)obj;
+				JToken outerToken;
+				if (json.TryGetValue("result", StringComparison.InvariantCultureIgnoreCase, out outerToken))
+				{
+					JToken inner = outerToken;
+
+					// Removing "result" first means a property named "result" inside it can be
+					// copied up without colliding with the outer one.
+					json.Remove("result");
+
+					var innerKeys = ((IDictionary<string, JToken>)json).Keys;
+
+					foreach (var innerChild in inner.Children())
+					{
+						// This cast assumes "result" is an object; if it is an array or scalar,
+						// its children are not JProperty and the cast throws.
+						var innerProperty = (JProperty)innerChild;
+						if (!innerKeys.Contains(innerProperty.Name))
+						{
+							json.Add(innerProperty);
+						}
+					}
+
+					resultJson = JsonConvert.SerializeObject(json);
+				}
+			}
+
+			response = JsonConvert.DeserializeObject(resultJson, type);
+			PropertyInfo resultXmlPropInfo = type.GetProperty("ResultXml");
+			if (resultXmlPropInfo != null)
+			{
+				//cardnumber等のマスク処理を共通化する為にMdkUtilでマスク処理
+				String maskedResultJson = MdkUtil.MaskJson(resultJson);
+				resultXmlPropInfo.SetValue(response, maskedResultJson, null);
+			}
+
+			return response;
+		}
+	}
+}
