@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace tgMdk.Tests
@@ -12,7 +11,7 @@ namespace tgMdk.Tests
 		{
 			int port = Mdk.FreePort();
 			string gatewayIni = Path.GetTempFileName();
-			File.WriteAllText(gatewayIni, Mdk.Ini(Mdk.Host(port)));
+			File.WriteAllText(gatewayIni, Mdk.IniAt(port));
 			ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(Mdk.Root, "stubs", "gateway.py") + "\" \"" + gatewayIni + "\"")
 				{ UseShellExecute = false, RedirectStandardOutput = true };
 			using (Process gateway = Process.Start(start))
@@ -20,7 +19,7 @@ namespace tgMdk.Tests
 				try
 				{
 					gateway.StandardOutput.ReadLine();
-					return Mdk.Execute(Mdk.Ini(new[] { Mdk.Host(port) }.Concat(changes).ToArray()), request);
+					return Mdk.Execute(Mdk.IniAt(port, changes), request);
 				}
 				finally { gateway.Kill(); File.Delete(gatewayIni); }
 			}

@@ -61,7 +61,11 @@ namespace tgMdk.Tests
 			return string.Join("\n", lines);
 		}
 
-		public static string Host(int port) { return "HOST_URL=http://127.0.0.1:" + port; }
+		/// <summary>Ini with HOST_URL at the given port on this machine, then the changes.</summary>
+		public static string IniAt(int port, params string[] changes)
+		{
+			return Ini(new[] { "HOST_URL=http://127.0.0.1:" + port }.Concat(changes).ToArray());
+		}
 
 		/// <summary>Runs f on a new thread, whose settings are read from iniText.</summary>
 		public static T With<T>(string iniText, Func<T> f)

@@ -1,4 +1,3 @@
-using System.Linq;
 using jp.norvazo.tercerog.mdk;
 using Xunit;
 
@@ -10,7 +9,7 @@ namespace tgMdk.Tests
 
 		private static CardResponseDto Send(Listener listener, CardRequestDto request, params string[] changes)
 		{
-			return Mdk.Execute(Mdk.Ini(new[] { Mdk.Host(listener.Port) }.Concat(changes).ToArray()), request);
+			return Mdk.Execute(Mdk.IniAt(listener.Port, changes), request);
 		}
 
 		private static void AssertFailure(CardResponseDto response, string code, string message)
@@ -33,7 +32,7 @@ namespace tgMdk.Tests
 		[Fact]
 		public void NothingListeningIsAConnectFailure()
 		{
-			AssertFailure(Mdk.Execute(Mdk.Ini(Mdk.Host(Mdk.FreePort())), new CardRequestDto()), "MF02", "接続先に接続できません。");
+			AssertFailure(Mdk.Execute(Mdk.IniAt(Mdk.FreePort()), new CardRequestDto()), "MF02", "接続先に接続できません。");
 		}
 
 		[Theory]
