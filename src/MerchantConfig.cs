@@ -296,7 +296,7 @@ namespace jp.norvazo.tercerog.mdk
 		/// <returns>ハッシュから</returns>
 		public int GetIntValue(string key)
 		{
-			return (int)datas[key];
+			return int.Parse((string)datas[key]);
 		}
 
 		/// <summary>
@@ -351,7 +351,7 @@ namespace jp.norvazo.tercerog.mdk
 		/// <returns>プロキシ使用時true</returns>
 		public bool ThroughProxy()
 		{
-			return GetValue(PROXY_SERVER_URL).Length != 0;
+			return !Util.IsNull(GetValue(PROXY_SERVER_URL));
 		}
 
 		/// <summary>
@@ -445,8 +445,8 @@ namespace jp.norvazo.tercerog.mdk
 				}
 				else
 				{
-					string[] keyValue = buff.Split('=');
-					if(keyValue.Length == 2)
+					string[] keyValue = buff.Split(new char[] {'='}, 2);
+					if(keyValue.Length == 2 && !datas.ContainsKey(keyValue[0].Trim()))
 					{
 						datas.Add(keyValue[0].Trim() , keyValue[1].Trim());
 					}

@@ -17,12 +17,14 @@ namespace tgMdk.Tests
 		[Fact]
 		public void SettingsAreReadCheckedAndOverridden()
 		{
-			Mdk.With(Mdk.Ini("READ_TIMEOUT", "CONNECTION_TIMEOUT=12"), () =>
+			Mdk.With(Mdk.Ini("READ_TIMEOUT", "CONNECTION_TIMEOUT=12", "PROXY_SERVER_URL"), () =>
 			{
 				MerchantConfig config = MerchantContext.Config;
 				Assert.Equal("MERCHANT-0001", config.GetValue(MerchantConfig.MERCHANT_CC_ID));
 				Assert.Equal("payment", config.GetValue(MerchantConfig.ADD_URL_PAYMENT));
 				Assert.Equal("12", config.GetValue(MerchantConfig.READ_TIMEOUT));
+				Assert.Equal(12, config.GetIntValue(MerchantConfig.CONNECTION_TIMEOUT));
+				Assert.False(config.ThroughProxy());
 				MerchantContext.MerchantCCID = "MERCHANT-0002";
 				MerchantContext.MerchantSecretKey = "abcd";
 				MerchantContext.DummyRequset = "1";
