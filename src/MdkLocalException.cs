@@ -128,7 +128,7 @@ namespace jp.norvazo.tercerog.mdk
         /// <param name="errCode">エラーコード</param>
         /// <param name="replceStr">メッセージ表示に必要な置換文字定義</param>
         public MdkLocalException(Exception e, String errCode, String[] replceStr)
-            : base()
+            : base(null, e)
         {
             // e is assigned before SetErrMsg so that the inner exception is logged together with
             // the message.
@@ -208,6 +208,14 @@ namespace jp.norvazo.tercerog.mdk
             {
                 return this.errCode.Equals(errCode);
             }
+        }
+
+        /// <summary>
+        /// 例外のメッセージ（エラーメッセージ）
+        /// </summary>
+        public override string Message
+        {
+            get { return errMsg; }
         }
 
         /// <summary>
