@@ -21,29 +21,29 @@ namespace jp.norvazo.tercerog.mdk
         {
             try
             {
-                // Mode 1 sends the Base64 body in the 3gpsBody query parameter and also passes the
-                // raw body; mode 2 sends the body unchanged. Any other value is treated as a
+                // SEND_GET sends the Base64 body in the 3gpsBody query parameter and also passes the
+                // raw body; SEND_POST sends the body unchanged. Any other value is treated as a
                 // configuration error.
-                if (send == 1) //Base64化したbodyをパラメータで送信
+                if (send == SettlementDemandServlet.SEND_GET) //Base64化したbodyをパラメータで送信
                 {
                     //特殊記号でエラーとなる為、bodyを引数に渡I/Fではなく、Base64化したbodyをつめて送る。
                     SettlementDemandServlet paramServlet = new SettlementDemandServlet();
                     StringBuilder httpRequestBody = new StringBuilder(url);
                     httpRequestBody.Append("?");
-                    httpRequestBody.Append("3gpsBody");
-                    httpRequestBody.Append("=");
-                    // Standard Base64 can contain '+', '/' and '=', and these are appended to the
-                    // URL without escaping.
+                    httpRequestBody.Append(Constants.REQUEST_BODY_ELEMENT_NAME);
+                    httpRequestBody.Append(Constants.NV_UNITE_CHAR);
+                    // Util.ToBase64 writes the URL-safe form ('-', '_' and '*' for '/', '+' and '='),
+                    // which is appended to the URL without escaping.
                     httpRequestBody.Append(Util.ToBase64(requestBody));
-                    paramServlet.Execute(1, new Uri(httpRequestBody.ToString()), requestBody);
+                    paramServlet.Execute(SettlementDemandServlet.SEND_GET, new Uri(httpRequestBody.ToString()), requestBody);
                     String paramResultCode = paramServlet.GetResultCode();
                     httpResultChecker(paramResultCode);
                     return paramServlet.GetResultBody();
                 }
-                else if (send == 2) //bodyをそのまま送信
+                else if (send == SettlementDemandServlet.SEND_POST) //bodyをそのまま送信
                 {
                     SettlementDemandServlet bodyServlet = new SettlementDemandServlet();
-                    bodyServlet.Execute(2, new Uri(url), requestBody);
+                    bodyServlet.Execute(SettlementDemandServlet.SEND_POST, new Uri(url), requestBody);
                     String bodyResultCode = bodyServlet.GetResultCode();
                     httpResultChecker(bodyResultCode);
                     return bodyServlet.GetResultBody();
@@ -51,7 +51,7 @@ namespace jp.norvazo.tercerog.mdk
                 else
                 {
                     // MA02 gets the bad value and the ini file name as message replacements.
-                    throw new MdkLocalException("MA02", new string[] { send.ToString(CultureInfo.InvariantCulture), "3GPSMDK.ini" });
+                    throw new MdkLocalException("MA02", new string[] { send.ToString(CultureInfo.InvariantCulture), MerchantConfig.ini_3GPSMDK });
                 }
             }
             catch (MdkLocalException)
