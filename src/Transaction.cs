@@ -105,7 +105,7 @@ namespace jp.norvazo.tercerog.mdk
 				
 				// With MDK_ERROR_MODE set to "1", every request ends in an "MA99" error response
 				// before anything is sent.
-				if("1" == MerchantContext.Config.GetValue("MDK_ERROR_MODE")){
+				if(MerchantContext.Config.IsMdkErrorReturn()){
 					throw new MdkLocalException("MA99", new string[]{""});
 				}
 
@@ -154,9 +154,8 @@ namespace jp.norvazo.tercerog.mdk
 				logger.Debug("Transaction.execute() end");
 				try{
 					//エラー用レスポンスDTO作成
-					object dto = GetErrorResponse(requestDto,
+					return GetErrorResponse(requestDto,
 							ex.GetErrCode(), ex.GetErrMsg());
-					return dto;
 				}catch(Exception ex2){
 					//その他の例外発生
 					new MdkLocalException(ex2,"MA99", null);
@@ -187,7 +186,7 @@ namespace jp.norvazo.tercerog.mdk
 		{
 			MerchantConfig merConfig = MerchantContext.Config;
 
-			string url_base = merConfig.GetValue("SERVER_URL");
+			string url_base = merConfig.GetValue(MerchantConfig.SERVER_URL);
 			// サービス種類
 			String serviceType =
 				requestDto.GetType().InvokeMember(METHOD_NAME_GET_SERVICE_TYPE,
@@ -199,22 +198,22 @@ namespace jp.norvazo.tercerog.mdk
 					BindingFlags.InvokeMethod|BindingFlags.GetProperty|BindingFlags.Instance|BindingFlags.Public,
 					null, requestDto, null).ToString();
 			// アドオン付帯連携情報用に作られた仕様で取得可能な場合はその結果を返す
-			string addUrlPayment = merConfig.GetValue("ADD_URL_PAYMENT");
-			string addUrlPaymentVersion = merConfig.GetValue("ADD_URL_PAYMENT_VERSION");
+			string addUrlPayment = merConfig.GetValue(MerchantConfig.ADD_URL_PAYMENT);
+			string addUrlPaymentVersion = merConfig.GetValue(MerchantConfig.ADD_URL_PAYMENT_VERSION);
 			// PAYNOWID_SERVICE_TYPE is a comma-separated list; a match switches both the path and
 			// the version to the VTID settings.
-			if (merConfig.GetValue("PAYNOWID_SERVICE_TYPE").Split(',').Contains(serviceType)){
-				addUrlPayment = merConfig.GetValue("ADD_URL_VTID");
-				addUrlPaymentVersion = merConfig.GetValue("ADD_URL_VTID_VERSION");
+			if (merConfig.GetValue(MerchantConfig.PAYNOWID_SERVICE_TYPE).Split(',').Contains(serviceType)){
+				addUrlPayment = merConfig.GetValue(MerchantConfig.ADD_URL_VTID);
+				addUrlPaymentVersion = merConfig.GetValue(MerchantConfig.ADD_URL_VTID_VERSION);
 			}
 			// The "-search" suffix is added only while the payment path is still in use, so VTID
 			// requests never get it.
-			if(addUrlPayment == merConfig.GetValue("ADD_URL_PAYMENT") && serviceCommand == SERVICE_COMMAND_SEARCH){
+			if(addUrlPayment == merConfig.GetValue(MerchantConfig.ADD_URL_PAYMENT) && serviceCommand == SERVICE_COMMAND_SEARCH){
 				addUrlPayment = addUrlPayment + HYPHEN + SEARCH_SERVER;
 			}
 
 			//ダミー要求サーバをチェックする
-			if("1" == MerchantContext.Config.GetValue("DUMMY_REQUEST")){
+			if(MerchantConfig.DUMMY_MODE == merConfig.GetValue(MerchantConfig.DUMMY_REQUEST)){
 				addUrlPayment = DUMMY_SERVER + HYPHEN + addUrlPayment;
 			}
 
@@ -254,8 +253,7 @@ namespace jp.norvazo.tercerog.mdk
 		private static string GetResponseDtoName(object requestDto)
 		{
 			//「RequestDto」の文字を「ResponseDto」に置き換えたDTOのパスを作る
-			string respClassName = requestDto.GetType().FullName.Replace("RequestDto", "ResponseDto");
-			return respClassName;
+			return requestDto.GetType().FullName.Replace(Constants.BASE_DTO_REQUEST, Constants.BASE_DTO_RESPONSE);
 		}
 		/*------------------------------
 		* DTOにJSONをセットする
@@ -266,14 +264,14 @@ namespace jp.norvazo.tercerog.mdk
 		private static object SetMaskedJson(object dto, string maskedJson)
 		{
    			 // DTOのgetMaskedLog()を取得する
-    		PropertyInfo mpropinfo = dto.GetType().GetProperty("MaskedLog");
+    		PropertyInfo mpropinfo = dto.GetType().GetProperty(Constants.PROPERTY_MASKED_LOG);
     		if (mpropinfo.GetSetMethod() != null)
     		{
         		mpropinfo.SetValue(dto, maskedJson, null);
     		}
     		// The property is set here and then set again by SetProperty with the same value; both
     		// throw if the DTO has no MaskedLog property.
-    		return SetProperty(dto, "MaskedLog", maskedJson);
+    		return SetProperty(dto, Constants.PROPERTY_MASKED_LOG, maskedJson);
 		}
 		/*------------------------------
 		* 表示プロパティを作る
@@ -315,14 +313,14 @@ namespace jp.norvazo.tercerog.mdk
 			JObject jsonObject = (JObject) obj;
 			
 			//MDKから送信する値を取得
-			string sMctId = MerchantContext.Config.GetValue("MERCHANT_CC_ID");
-  		    string sSecretKey = MerchantContext.Config.GetValue("MERCHANT_SECRET_KEY");
-  		    string dummyRequest = MerchantContext.Config.GetValue("DUMMY_REQUEST");
+			string sMctId = MerchantContext.Config.GetValue(MerchantConfig.MERCHANT_CC_ID);
+  		    string sSecretKey = MerchantContext.Config.GetValue(MerchantConfig.MERCHANT_SECRET_KEY);
+  		    string dummyRequest = MerchantContext.Config.GetValue(MerchantConfig.DUMMY_REQUEST);
   		    
   		    //固定フィールドを追加する
-  		    jsonObject.Add("txnVersion", MerchantContext.Config.GetValue("MDK_DTO_VERSION"));
-  		    jsonObject.Add("dummyRequest", dummyRequest);
-  		    jsonObject.Add("merchantCcid", sMctId);
+  		    jsonObject.Add(Constants.REQUEST_ELEMENT_NAME_VERSION, MerchantContext.Config.GetValue(MerchantConfig.MDK_DTO_VERSION));
+  		    jsonObject.Add(Constants.REQUEST_ELEMENT_NAME_DUMMY, dummyRequest);
+  		    jsonObject.Add(Constants.REQUEST_ELEMENT_NAME_MCTID, sMctId);
 
   		    //固定フィールドを追加したDTOを、JSONに変換
   		    string addedJson = JsonConvert.SerializeObject(jsonObject);
