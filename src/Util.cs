@@ -9,8 +9,8 @@ namespace jp.norvazo.tercerog.mdk
 	  public static String ValueScape(String value){
 	    // Backslash-escapes double quotes and ampersands but leaves existing backslashes
 	    // unchanged.
-	    value = value.Replace("\"", "\\\"");
-	    value = value.Replace("&", "\\&");
+	    value = value.Replace(Constants.DQUOTE_CHAR, Constants.DQUOTE_CHAR_ESCAPE);
+	    value = value.Replace(Constants.PARAM_UNITE_CHAR, Constants.PARAM_UNITE_CHAR_ESCAPE);
 	    return value;
 	  }
 	
@@ -65,10 +65,7 @@ namespace jp.norvazo.tercerog.mdk
 	    * @return 現在日時(DateUtil.MSEC_LENGTH項目)
 	    */
 	  public static String GetSysDate() {
-	  	  string dateFormat = "yyyyMMddHHmmssfff";
-	  	  DateTime target = new DateTime();
-	  	  target = DateTime.UtcNow;
-	      return target.ToString(dateFormat);
+	      return DateTime.UtcNow.ToString(Constants.REQUEST_DATE_FORMAT);
 	  }
 	  
 	  public static String ToBase64(String original)
