@@ -30,12 +30,12 @@ namespace jp.norvazo.tercerog.mdk
 		
 		/* 結果XMLの要素名 */
 		public const string ELEM_RESULT_ROOT = "result";
-		public const string ELEM_EXRESULT_ST = "<"+"exresult"+">";
-		public const string ELEM_EXRESULT_EN = "<"+"/exresult"+">";
-		public const string ELEM_EXRESULT_NO = "<"+"exresult/"+">";
-		public const string ELEM_OPTIONS_ST = "<"+"optionResults"+">";
-		public const string ELEM_OPTIONS_EN = "<"+"/optionResults"+">";
-		public const string ELEM_OPTIONS_NO = "<"+"optionResults/"+">";
+		public const string ELEM_EXRESULT_ST = "<exresult>";
+		public const string ELEM_EXRESULT_EN = "</exresult>";
+		public const string ELEM_EXRESULT_NO = "<exresult/>";
+		public const string ELEM_OPTIONS_ST = "<optionResults>";
+		public const string ELEM_OPTIONS_EN = "</optionResults>";
+		public const string ELEM_OPTIONS_NO = "<optionResults/>";
 		
 		/* XML変換で利用するクラス名 */
 		public const string BASE_DTO_REQUEST = "RequestDto";
