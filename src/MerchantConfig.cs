@@ -22,7 +22,7 @@ namespace jp.norvazo.tercerog.mdk
 		// MDK社内統合共通設定ファイル名
 		public const string ini_mdkinternal = "mdkinternal.ini";
 		// 本番環境/テスト環境判定用URL
-		private static System.Text.RegularExpressions.Regex sslUrlRegex = new System.Text.RegularExpressions.Regex("https://([\\w-]+)+[\\w-]+(/[\\w- ./?%&=]*)?");
+		private static Regex sslUrlRegex = new Regex("https://([\\w-]+)+[\\w-]+(/[\\w- ./?%&=]*)?");
 		// 接続先URL文字列
 		public const string SERVER_URL        = "SERVER_URL";				//業務秘匿
 
@@ -65,9 +65,9 @@ namespace jp.norvazo.tercerog.mdk
 		public const string BODY_ENCRYPT_SVR_ALIAS_NAME  = "BODY_ENCRYPT_SVR_ALIAS_NAME";	//暗号化要求送信鍵ペアエイリアス名	//ダミー
 
 
-		// 通信接続タイムアウト(ミリ秒)
+		// 通信接続タイムアウト(秒)
 		public const string CONNECTION_TIMEOUT	= "CONNECTION_TIMEOUT";
-		// 通信読込タイムアウト(ミリ秒)
+		// 通信読込タイムアウト(秒)
 		public const string READ_TIMEOUT		= "READ_TIMEOUT";
 
 		// ダミリクエスト
@@ -366,7 +366,7 @@ namespace jp.norvazo.tercerog.mdk
 
 		public bool IsClientSSL()
 		{
-			return Util.IsNull(GetValue(MerchantConfig.CLIENT_CERT_FILE)) ? false : true;
+			return !Util.IsNull(GetValue(MerchantConfig.CLIENT_CERT_FILE));
 		}
 
 
