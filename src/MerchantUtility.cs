@@ -113,8 +113,7 @@ namespace jp.norvazo.tercerog.mdk
 				.Append(value);
 
 			SHA1Managed sha1 = new SHA1Managed();
-			String valDigest = System.BitConverter.ToString(sha1.ComputeHash(System.Text.Encoding.UTF8.GetBytes(strVal.ToString()))).ToLower().Replace("-", "");
-			return valDigest;
+			return BitConverter.ToString(sha1.ComputeHash(Encoding.UTF8.GetBytes(strVal.ToString()))).ToLower().Replace("-", "");
 		}
 
 		/// <summary>
@@ -144,8 +143,7 @@ namespace jp.norvazo.tercerog.mdk
 			string sHmac = sContentHmac.Substring(iPos + sNsk.Length);
 
 			//計算したHmac(共通秘密鍵を使用してのHmac)を計算する
-			System.Text.Encoding ec = System.Text.Encoding.UTF8;
-			byte[] bData = ec.GetBytes(msgBody);
+			byte[] bData = Encoding.UTF8.GetBytes(msgBody);
 			
 			HMACSHA256 oHmac = new HMACSHA256(HexStringToBytes(MerchantContext.Config.GetValue(MerchantConfig.MERCHANT_SECRET_KEY)));
 			byte[] buf = oHmac.ComputeHash(bData);
@@ -189,8 +187,7 @@ namespace jp.norvazo.tercerog.mdk
 			string sHmac = sContentHmac.Substring(iPos + sNsk.Length);
 
 			//計算したHmac(共通秘密鍵を使用してのHmac)を計算する
-			System.Text.Encoding ec = System.Text.Encoding.UTF8;
-			byte[] bData = ec.GetBytes(msgBody);
+			byte[] bData = Encoding.UTF8.GetBytes(msgBody);
 
             HMACSHA256 oHmac = new HMACSHA256( HexStringToBytes( secretKey));
 			byte[] buf = oHmac.ComputeHash(bData);
@@ -283,13 +280,13 @@ namespace jp.norvazo.tercerog.mdk
 			for (int i = 0; i < len-1; i += 2)
 			{
 				string strByte = byteString.Substring(i, 2);
-				if (System.Text.RegularExpressions.Regex.IsMatch(strByte, "^[0-9a-fA-F]{2}$"))
+				if (Regex.IsMatch(strByte, "^[0-9a-fA-F]{2}$"))
 				{
-					bytes.Add(System.Convert.ToByte(strByte, 16));
+					bytes.Add(Convert.ToByte(strByte, 16));
 				}
 				else
 				{
-					bytes.Add(System.Convert.ToByte("00", 16));
+					bytes.Add(0);
 				}
 			}
 			return bytes.ToArray();
@@ -330,7 +327,7 @@ namespace jp.norvazo.tercerog.mdk
 			{
 				mdOriginalStr = new StringBuilder(signString).Append(MD_SEPARATOR).Append(mdOriginalStr).ToString();
 			}
-			return System.Convert.ToBase64String(Encoding.GetEncoding(MD_ENCODE_CHARSET).GetBytes(mdOriginalStr));
+			return Convert.ToBase64String(Encoding.GetEncoding(MD_ENCODE_CHARSET).GetBytes(mdOriginalStr));
 		}
 
 		/// <summary>
