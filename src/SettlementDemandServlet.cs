@@ -25,7 +25,7 @@ namespace jp.norvazo.tercerog.mdk
 		/// Takes the first run of three digits anywhere in the text, so on a normal status line it
 		/// yields the status code; with no match the code stays null.
 		/// </summary>
-		private static readonly Regex ResultCodeRegex = new Regex("[0-9]{3}"+"");
+		private static readonly Regex ResultCodeRegex = new Regex("[0-9]{3}");
 
 		public const int SEND_GET = 1;
 		public const int SEND_POST = 2;
@@ -54,13 +54,13 @@ namespace jp.norvazo.tercerog.mdk
 			string userAgent = MerchantContext.Config.GetUserAgent(); //ユーザエージェント
 
 			/*-------------- プロキシ情報の取得 --------------*/
-			string proxyUrl = MerchantContext.Config.GetValue("PROXY_SERVER_URL");
-			string proxyUser = MerchantContext.Config.GetValue("PROXY_USERNAME");
-			string proxyPass = MerchantContext.Config.GetValue("PROXY_PASSWORD");
+			string proxyUrl = MerchantContext.Config.GetValue(MerchantConfig.PROXY_SERVER_URL);
+			string proxyUser = MerchantContext.Config.GetValue(MerchantConfig.PROXY_USERNAME);
+			string proxyPass = MerchantContext.Config.GetValue(MerchantConfig.PROXY_PASSWORD);
 			/*------------------------------------------*/
 
 			//読み込みタイムアウト値(秒）をミリ秒にして取得する。
-			int readTimeOut = int.Parse(MerchantContext.Config.GetValue("READ_TIMEOUT")) * 1000;
+			int readTimeOut = int.Parse(MerchantContext.Config.GetValue(MerchantConfig.READ_TIMEOUT)) * 1000;
 
 			TcpClient client;
 			NetworkStream networkStream;
@@ -75,7 +75,7 @@ namespace jp.norvazo.tercerog.mdk
 				//プロキシサーバに対してTCPコネクションを張る。
 				try {
 					// The connection timeout is passed through as the raw config string.
-					client = new MdkTcpClient().Create(proxyHost, proxyPort, MerchantContext.Config.GetValue("CONNECTION_TIMEOUT"));
+					client = new MdkTcpClient().Create(proxyHost, proxyPort, MerchantContext.Config.GetValue(MerchantConfig.CONNECTION_TIMEOUT));
 				} catch (Exception e) {
 					throw new MdkLocalException(e, "MF01", new string[]{e.Message});
 				}
@@ -145,7 +145,7 @@ namespace jp.norvazo.tercerog.mdk
 				// {プロキシ URLが設定 (トンネリング処理)} END
 			}else{	// {プロキシ URLが未設定}
 				// Without a proxy, a connection failure is not wrapped in MdkLocalException.
-				client = new MdkTcpClient().Create(host,port,MerchantContext.Config.GetValue("CONNECTION_TIMEOUT"));
+				client = new MdkTcpClient().Create(host,port,MerchantContext.Config.GetValue(MerchantConfig.CONNECTION_TIMEOUT));
 				networkStream=client.GetStream();
 			}
 			stream = null;
@@ -160,7 +160,7 @@ namespace jp.norvazo.tercerog.mdk
 					if(MerchantContext.Config.IsClientSSL())
 					  {
 					    //アクセスポイントに証明書を渡してハンドシェイクを行う
-					    X509Certificate clientCert = new X509Certificate2(MerchantContext.Config.GetValue("CLIENT_CERT_FILE"),MerchantContext.Config.GetValue("CLIENT_CERT_PASSWORD"));
+					    X509Certificate clientCert = new X509Certificate2(MerchantContext.Config.GetValue(MerchantConfig.CLIENT_CERT_FILE),MerchantContext.Config.GetValue(MerchantConfig.CLIENT_CERT_PASSWORD));
 					    X509CertificateCollection certs = new X509CertificateCollection(){clientCert};
 					    // Only TLS 1.1 and 1.2 are offered, and the server name given must match
 					    // the gateway certificate.
@@ -176,7 +176,7 @@ namespace jp.norvazo.tercerog.mdk
 						{
 							 networkStream.Close();
 						}
-						if (!Util.IsNull(stream) && stream != null)
+						if (!Util.IsNull(stream))
 						{
 							 stream.Close();
 						}
