@@ -64,7 +64,7 @@ namespace jp.norvazo.tercerog.mdk
 				byte[] digestBytes = Encoding.UTF8.GetBytes(HashUtils.GetInstance.GetDigest(request));
 
 				//署名用Cert取得
-				X509Certificate2 signCert = new X509Certificate2(MerchantContext.Config.GetValue("BODY_ENCRYPT_MDK_CERT_FILE"), MerchantContext.Config.GetValue("BODY_ENCRYPT_MDK_CERT_PASSWORD"), X509KeyStorageFlags.Exportable);
+				X509Certificate2 signCert = new X509Certificate2(MerchantContext.Config.GetValue(MerchantConfig.BODY_ENCRYPT_MDK_CERT_FILE), MerchantContext.Config.GetValue(MerchantConfig.BODY_ENCRYPT_MDK_CERT_PASSWORD), X509KeyStorageFlags.Exportable);
 				// RSA_KEY_LENGTH is in bytes: 128 * 8 gives a 1024-bit key object, whose contents
 				// are then replaced by the certificate's private key.
 				using (RSACryptoServiceProvider rsaSign = new RSACryptoServiceProvider(RSA_KEY_LENGTH * 8))
@@ -111,7 +111,7 @@ namespace jp.norvazo.tercerog.mdk
 
 
 				//暗号鍵暗号化
-				X509Certificate2 encCert = new X509Certificate2(MerchantContext.Config.GetValue("BODY_ENCRYPT_SVR_CERT_FILE"));
+				X509Certificate2 encCert = new X509Certificate2(MerchantContext.Config.GetValue(MerchantConfig.BODY_ENCRYPT_SVR_CERT_FILE));
 				byte[] encKeyBytes = null;
 				using (RSACryptoServiceProvider rsaEnc = (RSACryptoServiceProvider)encCert.PublicKey.Key)
 				{
@@ -186,7 +186,7 @@ namespace jp.norvazo.tercerog.mdk
 				Array.Copy(gzipDecByte, RSA_KEY_LENGTH, encRequestBytes, 0, encRequestBytes.Length);
 
 				//サーバ暗号化Key復号
-				X509Certificate2 certDecKey = new X509Certificate2(MerchantContext.Config.GetValue("BODY_ENCRYPT_MDK_CERT_FILE"), MerchantContext.Config.GetValue("BODY_ENCRYPT_MDK_CERT_PASSWORD"), X509KeyStorageFlags.Exportable);
+				X509Certificate2 certDecKey = new X509Certificate2(MerchantContext.Config.GetValue(MerchantConfig.BODY_ENCRYPT_MDK_CERT_FILE), MerchantContext.Config.GetValue(MerchantConfig.BODY_ENCRYPT_MDK_CERT_PASSWORD), X509KeyStorageFlags.Exportable);
 				byte[] decodeEncKey;
 				using (RSACryptoServiceProvider rsaDecKey = (RSACryptoServiceProvider)certDecKey.PrivateKey)
 				{
@@ -229,7 +229,7 @@ namespace jp.norvazo.tercerog.mdk
 				//ダイジェスト算出
 				byte[] digestBaseBytes = Encoding.UTF8.GetBytes(HashUtils.GetInstance.GetDigest(orgStr));
 				//署名用Cert取得
-				X509Certificate2 certEnc = new X509Certificate2(MerchantContext.Config.GetValue("BODY_ENCRYPT_SVR_CERT_FILE"));
+				X509Certificate2 certEnc = new X509Certificate2(MerchantContext.Config.GetValue(MerchantConfig.BODY_ENCRYPT_SVR_CERT_FILE));
 				using (var rsaEnc = certEnc.PublicKey.Key as RSACryptoServiceProvider)
 				{
 					// The signature is over the UTF-8 bytes of the hex SHA-256 digest of the
