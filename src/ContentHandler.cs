@@ -21,23 +21,21 @@ namespace jp.norvazo.tercerog.mdk
 			if (obj.GetType() == typeof(JObject))
 			{
 				JObject json = (JObject)obj;
-				JToken outerToken;
-				if (json.TryGetValue("result", StringComparison.InvariantCultureIgnoreCase, out outerToken))
+				JToken resultToken;
+				if (json.TryGetValue("result", StringComparison.InvariantCultureIgnoreCase, out resultToken))
 				{
-					JToken inner = outerToken;
-
 					// Removing "result" first means a property named "result" inside it can be
 					// copied up without colliding with the outer one.
 					json.Remove("result");
 
-					var innerKeys = ((IDictionary<string, JToken>)json).Keys;
+					var topLevelKeys = ((IDictionary<string, JToken>)json).Keys;
 
-					foreach (var innerChild in inner.Children())
+					foreach (var innerChild in resultToken.Children())
 					{
 						// This cast assumes "result" is an object; if it is an array or scalar,
 						// its children are not JProperty and the cast throws.
 						var innerProperty = (JProperty)innerChild;
-						if (!innerKeys.Contains(innerProperty.Name))
+						if (!topLevelKeys.Contains(innerProperty.Name))
 						{
 							json.Add(innerProperty);
 						}
@@ -48,7 +46,7 @@ namespace jp.norvazo.tercerog.mdk
 			}
 
 			response = JsonConvert.DeserializeObject(resultJson, type);
-			PropertyInfo resultXmlPropInfo = type.GetProperty("ResultXml");
+			PropertyInfo resultXmlPropInfo = type.GetProperty(Constants.RESPONSE_PROERTY_RESULT_XML);
 			if (resultXmlPropInfo != null)
 			{
 				//cardnumber等のマスク処理を共通化する為にMdkUtilでマスク処理
