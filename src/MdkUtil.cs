@@ -40,7 +40,7 @@ namespace jp.norvazo.tercerog.mdk
 			{
 				// A name containing "MAILADDRESS" also contains "MAILADDR", so only the first test
 				// decides.
-				if (propertyName.ToUpper().Contains("MAILADDR") || propertyName.ToUpper().Contains("MAILADDRESS"))
+				if (propertyName.ToUpper().Contains(Constants.ITEM_MAILADDR) || propertyName.ToUpper().Contains(Constants.ITEM_MAILADDRESS))
 				{
 					int iAtPos = propertyValue.IndexOf('@');
 					if (iAtPos >= 1)
@@ -49,18 +49,18 @@ namespace jp.norvazo.tercerog.mdk
 					}
 					return propertyValue;
 				}
-				else if (propertyName.ToUpper().Contains("CARDNUMBER"))
+				else if (propertyName.ToUpper().Contains(Constants.ITEM_CARDNUMBER))
 				{
-					string WorkCardNumber = propertyValue.Replace("-", "");
-					if (WorkCardNumber.Length >= 9)
+					string workCardNumber = propertyValue.Replace("-", "");
+					if (workCardNumber.Length >= 9)
 					{
 						// The first 6 and last 2 digits are kept: a 16-digit number gives 6 + 8
 						// stars + 2. Dashes are removed first, so the masked value has none.
-						return WorkCardNumber.Substring(0, 6) + new string('*', WorkCardNumber.Length - 8) + WorkCardNumber.Substring(WorkCardNumber.Length - 2, 2);
+						return workCardNumber.Substring(0, 6) + new string('*', workCardNumber.Length - 8) + workCardNumber.Substring(workCardNumber.Length - 2, 2);
 					}
 					else
 					{
-						return new string('*', WorkCardNumber.Length);
+						return new string('*', workCardNumber.Length);
 					}
 				}
 				else
@@ -111,7 +111,7 @@ namespace jp.norvazo.tercerog.mdk
 			{
 				// Only string values are masked; numbers and nested values keep their original
 				// value at this level.
-				obj[property.Key] = (JToken)GetMaskedValue(property.Key, property.Value);
+				obj[property.Key] = GetMaskedValue(property.Key, property.Value);
 			}
 		}
 

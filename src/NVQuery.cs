@@ -200,7 +200,7 @@ namespace jp.norvazo.tercerog.mdk
 			StringBuilder itemName = new StringBuilder(name.Substring(0, 1).ToLower()).Append(name.Substring(1, name.Length - 1));
 			if (obj.GetType().BaseType.Name == "MdkDtoBase" && MerchantContext.Config.IsExparam(itemName.ToString()))
 			{
-				return "exparam." + itemName.ToString();
+				return Constants.EXPARAM_PREPOSIT + Constants.N_SEP + itemName.ToString();
 			}
 			return itemName.ToString();
 		}
@@ -222,7 +222,7 @@ namespace jp.norvazo.tercerog.mdk
 			}
 			if (!MerchantContext.Config.IsNeedMask(name))
 			{
-				if (String.Compare("CARDNUMBER", name, StringComparison.OrdinalIgnoreCase) == 0)
+				if (String.Compare(Constants.ITEM_CARDNUMBER, name, StringComparison.OrdinalIgnoreCase) == 0)
 				{
 					if (itemValue.Length > 3)
 					{
@@ -235,7 +235,7 @@ namespace jp.norvazo.tercerog.mdk
 				}
 				else
 				{
-					return "******";
+					return Constants.MASKED_VALUE;
 				}
 			}
 			return itemValue;
