@@ -31,8 +31,8 @@ namespace jp.norvazo.tercerog.mdk
 			Assembly asm = Assembly.GetExecutingAssembly();
 			 // The resource name is the namespace plus ".errormessage.ini", so the file must be
 			 // embedded under that exact name.
-			 StringBuilder buider = new StringBuilder(typeof(MdkErrorMessages).Namespace).Append(".").Append(ini_messages);
-			using (Stream stream = asm.GetManifestResourceStream(buider.ToString()))
+			 StringBuilder builder = new StringBuilder(typeof(MdkErrorMessages).Namespace).Append(".").Append(ini_messages);
+			using (Stream stream = asm.GetManifestResourceStream(builder.ToString()))
 			{
 				try
 				{
