@@ -17,7 +17,7 @@ namespace jp.norvazo.tercerog.mdk
 		/// <param name="url">URL</param>
 		/// <param name="requestBody">リクエスト</param>
 		/// <returns>接続クライアント実行結果</returns>
-        public string execute(int send, string url, string requestBody)
+        public string Execute(int send, string url, string requestBody)
         {
             try
             {
@@ -37,7 +37,7 @@ namespace jp.norvazo.tercerog.mdk
                     httpRequestBody.Append(Util.ToBase64(requestBody));
                     paramServlet.Execute(SettlementDemandServlet.SEND_GET, new Uri(httpRequestBody.ToString()), requestBody);
                     String paramResultCode = paramServlet.GetResultCode();
-                    httpResultChecker(paramResultCode);
+                    CheckHttpResult(paramResultCode);
                     return paramServlet.GetResultBody();
                 }
                 else if (send == SettlementDemandServlet.SEND_POST) //bodyをそのまま送信
@@ -45,7 +45,7 @@ namespace jp.norvazo.tercerog.mdk
                     SettlementDemandServlet bodyServlet = new SettlementDemandServlet();
                     bodyServlet.Execute(SettlementDemandServlet.SEND_POST, new Uri(url), requestBody);
                     String bodyResultCode = bodyServlet.GetResultCode();
-                    httpResultChecker(bodyResultCode);
+                    CheckHttpResult(bodyResultCode);
                     return bodyServlet.GetResultBody();
                 }
                 else
@@ -57,7 +57,7 @@ namespace jp.norvazo.tercerog.mdk
             catch (MdkLocalException)
             {
                 // MdkLocalException is rethrown as is, so the specific codes from
-                // httpResultChecker are not turned into MF02.
+                // CheckHttpResult are not turned into MF02.
                 throw;
             }
             catch (Exception e)
@@ -70,7 +70,7 @@ namespace jp.norvazo.tercerog.mdk
 		/// HTTP結果のチェック
 		/// </summary>
 		/// <param name="resultCode">HTTP response</param>
-		private void httpResultChecker(String resultCode)
+		private void CheckHttpResult(String resultCode)
 		{
 			if (Util.IsNull(resultCode))
 			{

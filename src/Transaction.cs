@@ -135,7 +135,7 @@ namespace jp.norvazo.tercerog.mdk
 				***********************************/
 				//Connection クラスのインスタンス作成
 				Connection connection = new Connection();
-				string body = connection.execute(SettlementDemandServlet.SEND_POST, sendUrl, json);
+				string body = connection.Execute(SettlementDemandServlet.SEND_POST, sendUrl, json);
 
 				/************************************
 				* レスポンス電文を受信
