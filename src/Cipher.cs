@@ -92,7 +92,7 @@ namespace jp.norvazo.tercerog.mdk
                 rmAES.Padding = PaddingMode.PKCS7;
                 rmAES.KeySize = KEY_SIZE;
                 rmAES.BlockSize = BLOCK_SIZE;
-                byte[] EncBody = null;
+                byte[] encBody = null;
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(memoryStream, rmAES.CreateEncryptor(rmAES.Key, rmAES.IV), CryptoStreamMode.Write))
@@ -100,14 +100,14 @@ namespace jp.norvazo.tercerog.mdk
                         cryptoStream.Write(requestBytes, 0, requestBytes.Length);
                         cryptoStream.FlushFinalBlock();
                     }
-                    EncBody = memoryStream.ToArray();
+                    encBody = memoryStream.ToArray();
                 }
 
                 // Layout of the encrypted part: the 16-byte IV followed by the CBC ciphertext;
                 // Decryption reads the IV back from the first block.
-                byte[] encRequestBytes = new byte[rmAES.IV.Length + EncBody.Length];
+                byte[] encRequestBytes = new byte[rmAES.IV.Length + encBody.Length];
                 Array.Copy(rmAES.IV, 0, encRequestBytes, 0, rmAES.IV.Length);
-                Array.Copy(EncBody, 0, encRequestBytes, rmAES.IV.Length, EncBody.Length);
+                Array.Copy(encBody, 0, encRequestBytes, rmAES.IV.Length, encBody.Length);
 
 
 				//暗号鍵暗号化

@@ -13,16 +13,16 @@ namespace jp.norvazo.tercerog.mdk
 		/// <summary>
 		/// イベント制御オブジェクト
 		/// </summary>
-		private ManualResetEvent TimeoutObject = new ManualResetEvent(false);
+		private ManualResetEvent timeoutObject = new ManualResetEvent(false);
 		/// <summary>
 		/// 接続確認フラグ
 		/// </summary>
-		private bool IsConnectionSuccessful;
+		private bool isConnectionSuccessful;
 
 		/// <summary>
 		/// ソケット通信時に発生した例外を格納する変数
 		/// </summary>
-		private Exception socketexception;
+		private Exception socketException;
 
 		/// <summary>
 		/// TCP接続の確立
@@ -37,13 +37,13 @@ namespace jp.norvazo.tercerog.mdk
 			int timeout = int.Parse(timeoutSec) * 1000;
 			// Reset so that a signal left over from an earlier Create on this instance is not
 			// taken as this connect finishing.
-			TimeoutObject.Reset();
-			socketexception = null;
+			timeoutObject.Reset();
+			socketException = null;
 			TcpClient result = new TcpClient();
 			result.BeginConnect(gwHost, gwPort, new AsyncCallback(CallBackMethod), result);
-			if (TimeoutObject.WaitOne(timeout, false))
+			if (timeoutObject.WaitOne(timeout, false))
 			{
-				if (IsConnectionSuccessful)
+				if (isConnectionSuccessful)
 				{
 					return result;
 				}
@@ -51,7 +51,7 @@ namespace jp.norvazo.tercerog.mdk
 				{
 					// The connect failed before the timeout; the exception captured by the
 					// callback is rethrown.
-					throw socketexception;
+					throw socketException;
 				}
 			}
 			else
@@ -73,24 +73,24 @@ namespace jp.norvazo.tercerog.mdk
 			{
 				// The flag is cleared first so that a failure path never leaves an earlier success
 				// visible.
-				IsConnectionSuccessful = false;
+				isConnectionSuccessful = false;
 				TcpClient tcpclient = asyncresult.AsyncState as TcpClient;
 				if (tcpclient.Client != null)
 				{
 					tcpclient.EndConnect(asyncresult);
-					IsConnectionSuccessful = true;
+					isConnectionSuccessful = true;
 				}
 			}
 			catch (Exception ex)
 			{
-				IsConnectionSuccessful = false;
-				socketexception = ex;
+				isConnectionSuccessful = false;
+				socketException = ex;
 			}
 			finally
 			{
 				// Always signals, on success or failure, so Create never waits past a finished
 				// connect attempt.
-				TimeoutObject.Set();
+				timeoutObject.Set();
 			}
 		}
 	}
