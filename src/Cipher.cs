@@ -1,4 +1,3 @@
-using jp.norvazo.tercerog.mdk;
 using log4net;
 using System;
 using System.IO;

@@ -1,4 +1,3 @@
-using jp.norvazo.tercerog.mdk;
 using System;
 using System.Globalization;
 using System.Text;

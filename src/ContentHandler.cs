@@ -1,4 +1,3 @@
-using jp.norvazo.tercerog.mdk;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,3 @@
-using jp.norvazo.tercerog.mdk;
 using System;
 using System.Collections;
 using System.IO;

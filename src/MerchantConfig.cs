@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Collections;
 using System.IO;
 using System.Reflection;
-using jp.norvazo.tercerog.mdk;
 
 namespace jp.norvazo.tercerog.mdk
 {
